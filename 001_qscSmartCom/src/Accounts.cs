@@ -16,6 +16,16 @@ namespace qsc.SmartCom
             server.GetPrortfolioList();
         }
 
+        protected override void AddHandler()
+        {
+            server.AddPortfolio += AddPortfolio;
+        }
+
+        protected override void RmvHandler()
+        {
+            server.AddPortfolio -= AddPortfolio;
+        }
+
         // ********************************************************************
         // * Обработчики событий
         // ********************************************************************

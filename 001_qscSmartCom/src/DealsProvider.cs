@@ -33,7 +33,13 @@ namespace qsc.SmartCom
             }
         }
 
+        public void Unsubscribe()
+        {
+            Release(CancelListen);
+        }
+
         const int WaitForHistory = 15000; // 15 s
+        const int HistoryDepth = 1000; // ticks asked for each security
         EventWaitHandle hDone = new EventWaitHandle(false, EventResetMode.AutoReset);
         Dictionary<int, Deal[]> dealsHistory;
         Thread sThread = null;
@@ -41,6 +47,17 @@ namespace qsc.SmartCom
         // ********************************************************************
         // * Вспомогательные функции
         // ********************************************************************
+
+        public override void OnNewServer(StServerClass server)
+        {
+            // A channel attached again gets the same server again; its handlers are wired once.
+            if (this.server != server)
+            {
+                base.OnNewServer(server);
+                server.AddTick += AddTick;
+                server.AddTickHistory += AddTickHistory;
+            }
+        }
 
         public override void OnConnected()
         {
@@ -52,6 +69,38 @@ namespace qsc.SmartCom
             sThread.IsBackground = true;
             sThread.Start();
             base.OnConnected();
+        }
+
+        void Subscriber()
+        {
+            // With LoadHistory every security's history is asked for first; AddTickHistory removes
+            // each key as its rows are replayed and sets hDone when none is left.
+            if (SmartCom.Settings.LoadHistory && ss.Count > 0)
+            {
+                dealsHistory = new Dictionary<int, Deal[]>();
+                foreach (Security s in ss)
+                    dealsHistory[Security.GetKey(SmartCom.CKey, s.Ticker)] = null;
+                hDone.Reset();
+                try
+                {
+                    foreach (Security s in ss)
+                        server.GetTrades(s.Ticker, DateTime.UtcNow, HistoryDepth);
+                    hDone.WaitOne(WaitForHistory);
+                }
+                catch (Exception ex)
+                {
+                    OnError(ex.Message);
+                }
+            }
+            foreach (Security s in ss)
+                try
+                {
+                    server.ListenTicks(s.Ticker);
+                }
+                catch (Exception ex)
+                {
+                    OnError(ListenErrorPrefix + s.Ticker + ": " + ex.Message);
+                }
         }
 
         void CancelListen()

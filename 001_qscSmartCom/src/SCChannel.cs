@@ -46,5 +46,19 @@ namespace qsc.SmartCom
         }
 
         public void DropServer() { server = null; }
+
+        /// <summary>
+        /// Ends an active channel's part in the connection: its subscription is cancelled and it
+        /// leaves the channel list, so a later activation attaches it again.
+        /// </summary>
+        protected void Release(System.Action cancelListen)
+        {
+            if (isActive)
+            {
+                cancelListen();
+                SmartCom.Detach(this);
+                isActive = false;
+            }
+        }
     }
 }

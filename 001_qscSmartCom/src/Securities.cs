@@ -20,6 +20,16 @@ namespace qsc.SmartCom
             server.GetSymbols();
         }
 
+        protected override void AddHandler()
+        {
+            server.AddSymbol += AddSymbol;
+        }
+
+        protected override void RmvHandler()
+        {
+            server.AddSymbol -= AddSymbol;
+        }
+
         // ********************************************************************
         // * Обработчики событий
         // ********************************************************************

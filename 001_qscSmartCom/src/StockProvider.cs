@@ -33,9 +33,24 @@ namespace qsc.SmartCom
             }
         }
 
+        public void Unsubscribe()
+        {
+            Release(CancelListen);
+        }
+
         // ********************************************************************
         // * Вспомогательные функции
         // ********************************************************************
+
+        public override void OnNewServer(StServerClass server)
+        {
+            // A channel attached again gets the same server again; its handler is wired once.
+            if (this.server != server)
+            {
+                base.OnNewServer(server);
+                server.UpdateBidAsk += UpdateBidAsk;
+            }
+        }
 
         public override void OnConnected()
         {
@@ -93,8 +108,8 @@ namespace qsc.SmartCom
                     // downward; for nrows = 5, best ask goes to index 4 and best bid to index 5.
                     quotes = new Quote[nrows * 2];
                     spread = new Spread(ask_ticks, bid_ticks);
-                    quotes[nrows - 1] = new Quote(ask_ticks, (int)asksize, QuoteType.AskDirect);
-                    quotes[nrows]     = new Quote(bid_ticks, (int)bidsize, QuoteType.BidDirect);
+                    quotes[nrows - 1] = new Quote(ask_ticks, (int)asksize, QuoteType.BestAsk);
+                    quotes[nrows]     = new Quote(bid_ticks, (int)bidsize, QuoteType.BestBid);
                 }
                 else
                     OnError("Пустой набор данных");

@@ -38,6 +38,11 @@ namespace qsc.SmartCom
             return changed;
         }
 
+        public void Deactivate()
+        {
+            Release(CancelListen);
+        }
+
         /// <summary>
         /// Static, so cookies stay unique across every Trader instance; order updates are ignored
         /// until at least one order has been sent.
@@ -73,6 +78,19 @@ namespace qsc.SmartCom
         // ********************************************************************
 
         private Security s = Security.Empty;  // Current security key
+
+        public override void OnNewServer(StServerClass server)
+        {
+            // A channel attached again gets the same server again; its handlers are wired once.
+            if (this.server != server)
+            {
+                base.OnNewServer(server);
+                server.UpdateOrder += UpdateOrder;
+                server.AddTrade += AddTrade;
+                server.OrderFailed += OrderFailed;
+                server.OrderCancelFailed += OrderCancelFailed;
+            }
+        }
 
         public override void OnConnected()
         {

@@ -149,6 +149,75 @@ namespace qsc.SmartCom
             wThread.Start();
         }
 
+        static void Worker()
+        {
+            try
+            {
+                server = new StServerClass();
+                server.Connected += Server_Connected;
+                server.Disconnected += Server_Disconnected;
+                // Channels that stay attached through a restart take the new server too.
+                lock (channels)
+                    foreach (var ch in channels)
+                        ch.OnNewServer(server);
+                // Stop clears wThread, or a newer worker replaces it; either ends this loop.
+                while (wThread == Thread.CurrentThread)
+                {
+                    try
+                    {
+                        lock (chQueue)
+                            while (chQueue.Count > 0)
+                            {
+                                var ch = chQueue.Dequeue();
+                                ch.OnNewServer(server);
+                                lock (channels)
+                                {
+                                    channels.Add(ch);
+                                    if (isConnected)
+                                        ch.OnConnected();
+                                }
+                            }
+                        // Server_Connected and Server_Disconnected clear tryingConnect, so a failed
+                        // connect is tried again on the next pass.
+                        if (!isConnected && !tryingConnect)
+                        {
+                            tryingConnect = true;
+                            server.connect(settings.Server, settings.Port, settings.Login, settings.Password);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        tryingConnect = false;
+                        PutError(ex.Message);
+                    }
+                    wtForce.WaitOne(WorkerSleep);
+                }
+                if (server.IsConnected())
+                {
+                    server.disconnect();
+                    for (int i = 0; i < DisconnectTries && server.IsConnected(); i++)
+                        Thread.Sleep(DisconnectSleep);
+                }
+            }
+            catch (Exception ex)
+            {
+                PutError(ex.Message);
+            }
+            lock (channels)
+                foreach (var ch in channels)
+                    ch.DropServer();
+            server = null;
+            if (settings.KillService)
+                try
+                {
+                    KillService();
+                }
+                catch (Exception ex)
+                {
+                    PutError(ex.Message);
+                }
+        }
+
         static void KillService()
         {
             string pref = null;
