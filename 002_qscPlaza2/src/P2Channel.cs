@@ -144,6 +144,57 @@ namespace qsc.Plaza2
 			return false;
 		}
 
+		/// <summary>
+		/// Handler of the replication listeners: hands each message to the virtual that serves it.
+		/// Rows are passed on only while the scheme is the one OnOpen accepted.
+		/// </summary>
+		protected int MessageHandler(cgate.Connection conn, cgate.Listener listener, cgate.message.Message msg)
+		{
+			try
+			{
+				switch (msg.Type)
+				{
+					case cgate.MessageType.MsgOpen:
+						isSchemeOk = OnOpen(listener.Scheme);
+						if (isSchemeOk)
+							OnConnected("Поток открыт");
+						else
+							OnError("Схема потока не подходит");
+						break;
+					case cgate.MessageType.MsgClose:
+						OnDisconnected("Поток закрыт");
+						break;
+					case cgate.MessageType.MsgStreamData:
+						if (isSchemeOk)
+							OnStreamData((cgate.message.StreamDataMessage)msg);
+						break;
+					case cgate.MessageType.MsgTnCommit:
+						OnTnCommit();
+						break;
+					case cgate.MessageType.MsgP2ReplOnline:
+						OnOnline();
+						break;
+					case cgate.MessageType.MsgP2ReplLifeNum:
+						OnReplLifeNum();
+						break;
+					case cgate.MessageType.MsgP2ReplReplState:
+						ReplState = ((cgate.message.P2ReplStateMessage)msg).ReplState;
+						break;
+					case cgate.MessageType.MsgData:
+						OnMsgReply((cgate.message.DataMessage)msg);
+						break;
+					case cgate.MessageType.MsgP2MqTimeout:
+						OnRelpyTimeout((cgate.message.P2MQTimeOutMessage)msg);
+						break;
+				}
+			}
+			catch (Exception e)
+			{
+				OnException("Ошибка обработки сообщения", e);
+			}
+			return 0;
+		}
+
 		protected void OnException(string text, Exception e)
 		{
 			// CGate exceptions add their error code to the message.

@@ -35,29 +35,29 @@ namespace qsc.Plaza2
 						{
 							// State machine polled each pass: a closed connection is reopened, a
 							// failed one closed so the next pass reopens it.
-							case State.CLOSED:
+							case State.Closed:
 								conn.Open();
 								continue;
 
-							case State.ERROR:
+							case State.Error:
 								conn.Close();
 								continue;
 
-							case State.OPENING:
+							case State.Opening:
 								continue;
 
-							case State.ACTIVE:
+							case State.Active:
 								switch (replLsn.State)
 								{
-									case State.CLOSED:
+									case State.Closed:
 										replLsn.Open(ReplState);
 										continue;
 
-									case State.ERROR:
+									case State.Error:
 										replLsn.Close();
 										continue;
 
-									case State.ACTIVE:
+									case State.Active:
 										// While messages keep coming the loop skips the sleep and
 										// polls again at once.
 										if (ProcessMessages(conn)) continue;
@@ -81,7 +81,7 @@ namespace qsc.Plaza2
 				try
 				{
 					// ручное закрытие провоцирует CompletionException прямо при вызове Close()
-					if (replLsn.State != State.CLOSED)
+					if (replLsn.State != State.Closed)
 						replLsn.Close();
 				}
 				catch (Exception e)

@@ -98,9 +98,8 @@ namespace qsc.Plaza2
 						// Запуск роутера
 						router = new System.Diagnostics.Process();
 						router.StartInfo.FileName = RouterExeFilePath;
-						// The /DIR argument has no closing quote, so the quote opened before it
-						// runs to the end of the string.
-						router.StartInfo.Arguments = "\"/INI:" + RouterIniFilePath + "\" \"/DIR:" + Location;
+						// Both paths are quoted, so folders with spaces reach the router whole.
+						router.StartInfo.Arguments = "\"/INI:" + RouterIniFilePath + "\" \"/DIR:" + Location + "\"";
 						router.StartInfo.UseShellExecute = false;
 						router.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
 						router.StartInfo.CreateNoWindow = true;

@@ -213,14 +213,14 @@ namespace qsc.Plaza2
 							qs[k].Type = QuoteType.Ask;
 						else // вершина спрэда
 						{
-							qs[k].Type = QuoteType.SpreadLower;
+							qs[k].Type = QuoteType.BestAsk;
 							int next = k + 1;
 							if (next < qs.Length)
 							{
-								// The best ask is SpreadLower and the level above it in qs, the
-								// best bid, is SpreadUpper; e.g. bid 100, ask 101 gives
+								// The best ask is BestAsk and the level above it in qs, the
+								// best bid, is BestBid; e.g. bid 100, ask 101 gives
 								// Spread(101, 100).
-								qs[next].Type = QuoteType.SpreadUpper;
+								qs[next].Type = QuoteType.BestBid;
 								sp = new Spread(qs[k].Price, qs[next].Price);
 							}
 						}

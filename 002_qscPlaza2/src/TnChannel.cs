@@ -16,10 +16,12 @@ namespace qsc.Plaza2
 		const int WaitForOpen = 5000;
 		const int WaitForDone = 25000;
 		string error;
+		bool online;
 		protected readonly EventWaitHandle Done = new EventWaitHandle(false, EventResetMode.AutoReset);
 
 		protected override void OnOnline()
 		{
+			online = true;
 			Done.Set();
 		}
 
@@ -27,6 +29,7 @@ namespace qsc.Plaza2
 		{
 			List = new List<T>();
 			error = null;
+			online = false;
 
 			// Added on every call, so handlers pile up if one instance is reused.
 			Error += delegate(string text)
@@ -38,10 +41,11 @@ namespace qsc.Plaza2
 			Start(appName, p2repl);
 
 			// Two waits: the first signal comes from OnOpen or an error, the second from going
-			// online or an error.
+			// online or an error. A small stream may be online before the first wait returns,
+			// its two signals then being one, so the second wait is made only while not online.
 			if (!Done.WaitOne(WaitForOpen))
 				error = "Истекло время ожидания подключения";
-			else if (error == null && !Done.WaitOne(WaitForDone))
+			else if (error == null && !online && !Done.WaitOne(WaitForDone))
 				error = "Истекло время ожидания данных";
 
 			Stop();

@@ -189,6 +189,7 @@ namespace qsc.Plaza2
 			fAmount = -1;
 			fAmountRest = -1;
 			fComment = -1;
+			fIdDeal = -1;
 			fDealPrice = -1;
 
 			// Ищем сообщения
