@@ -56,7 +56,7 @@ public class Plaza2Tests
 		var saved = File.ReadAllText(path);
 		try
 		{
-			File.WriteAllLines(path, saved.Split('\n').Select(l => l.TrimEnd()).Except(lines));
+			File.WriteAllLines(path, saved.Split('\n').Select(l => l.TrimEnd()).Where(l => !lines.Contains(l)));
 			action();
 		}
 		finally

@@ -142,7 +142,7 @@ public class SmartComTests
 	}
 
 	[Fact]
-	public void Settings_ChangeReconnectsWithTheNewValues()
+	public void Settings_ChangeReconnectsWithTheNewValues_AndDisposeDisconnects()
 	{
 		using var h = Start(Market);
 		h.Connector.StockProvider.Subscribe(h.Security("RIH7"));
@@ -152,5 +152,8 @@ public class SmartComTests
 		Expect(h.Status, "stock disconnected: SmartCOM отключен от сервера: Disconnected by the client");
 		Assert.Equal("stock connected: Соединение установлено", Next(h.Status));
 		Assert.Equal("12511x2BestAsk 12510x1BestBid | 12511/12510", Next(h.Books));
+
+		((IDisposable)h.Connector).Dispose();
+		Assert.Equal("stock disconnected: SmartCOM отключен от сервера: Disconnected by the client", Next(h.Status));
 	}
 }
