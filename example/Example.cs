@@ -14,10 +14,11 @@ static class Example
 	static IConnector connector;
 	static List<SecurityInfo> securities = new();
 	static Security stockSecurity = Security.Empty, tradeSecurity = Security.Empty;
+	static readonly object output = new();
 
 	static void Print(string text)
 	{
-		lock (securities)
+		lock (output)
 			Console.WriteLine(text);
 	}
 
