@@ -354,13 +354,11 @@ namespace ru.micexrts.cgate
 			{
 				var v = line.Split('|');
 				var stream = v[0].Trim();
-				if (!streams.ContainsKey(stream))
-					streams[stream] = new List<List<Row>>();
 				if (!open.ContainsKey(stream))
 					open[stream] = new List<Row>();
 				if (v.Length == 2 && v[1].Trim() == "commit")
 				{
-					streams[stream].Add(open[stream]);
+					Stream(stream).Add(open[stream]);
 					open.Remove(stream);
 					continue;
 				}
