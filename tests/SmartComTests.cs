@@ -85,13 +85,30 @@ public class SmartComTests
 		Assert.Equal("stock disconnected: Соединение разорвано", Next(h.Status));
 	}
 
+	/// <summary>Fills a sell on RIH7 at its best bid, once the deals provider listens to its ticks.</summary>
+	static void Fill(Host h)
+	{
+		Assert.True(h.Connector.Trader.Activate(h.Security("RIH7"), "P1"));
+		Expect(h.Status, "trader connected: Соединение установлено");
+		Thread.Sleep(200);
+		Assert.Null(h.Connector.Trader.SendSellOrder(12500, 3, out _));
+	}
+
+	/// <summary>The next deal, its time checked to be now and left out.</summary>
+	static string NextLive(Host h)
+	{
+		var d = Next(h.Deals).Split(' ');
+		Assert.True((DateTime.UtcNow - DateTime.Parse(d[1])).Duration() < TimeSpan.FromMinutes(1), d[1]);
+		return d[0] + " " + d[2] + " " + d[3];
+	}
+
 	[Fact]
 	public void Deals_ComeLive()
 	{
 		using var h = Start(Market);
 		h.Connector.DealsProvider.Subscribe(new HashSet<Security> { h.Security("RIH7") });
-		Assert.Equal(Key("RIH7") + " 10:00:01 125000x2 Buy", Next(h.Deals));
-		Assert.Equal(Key("RIH7") + " 10:00:05 125010x1 Sell", Next(h.Deals));
+		Fill(h);
+		Assert.Equal(Key("RIH7") + " 125000x3 Sell", NextLive(h));
 	}
 
 	[Fact]
@@ -101,9 +118,11 @@ public class SmartComTests
 		// SBER has no trades: its empty history must not hold the wait up.
 		h.Connector.DealsProvider.Subscribe(new HashSet<Security> { h.Security("RIH7"), h.Security("SBER") });
 		var start = DateTime.UtcNow;
-		var deals = Enumerable.Range(0, 4).Select(i => Next(h.Deals).Split(' ')[1]).ToArray();
-		Assert.Equal(new[] { "10:00:01", "10:00:05", "10:00:01", "10:00:05" }, deals);
+		Assert.Equal(Key("RIH7") + " 10:00:01 125000x2 Buy", Next(h.Deals));
+		Assert.Equal(Key("RIH7") + " 10:00:05 125010x1 Sell", Next(h.Deals));
 		Assert.True(DateTime.UtcNow - start < TimeSpan.FromSeconds(10));
+		Fill(h);
+		Assert.Equal(Key("RIH7") + " 125000x3 Sell", NextLive(h));
 	}
 
 	[Fact]
@@ -128,7 +147,7 @@ public class SmartComTests
 		Assert.Null(t.SendSellOrder(12500, 3, out var sell));
 		var sellOid = h.Accepted(sell);
 		Assert.Equal("update " + sellOid + " 0 -3 False", Next(h.Replies));
-		Assert.Equal("trade " + sellOid + " 12500 3", Next(h.Replies));
+		Assert.Equal("trade " + sellOid + " 12500 -3", Next(h.Replies));
 
 		Assert.Null(t.KillOrder(restOid));
 		Assert.Equal("update " + restOid + " 0 0 False", Next(h.Replies));

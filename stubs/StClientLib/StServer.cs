@@ -11,6 +11,8 @@
 //   symbol;SYMBOL;SHORT NAME;LONG NAME;TYPE;DECIMALS;LOT SIZE;PUNKT;STEP;BOARD;EXCHANGE;EXPIRY DATE;DAYS BEFORE EXPIRY;STRIKE
 //   book;SYMBOL;BID;BID SIZE;ASK;ASK SIZE          (one line a level, the best first)
 //   trade;SYMBOL;TIME;PRICE;VOLUME;TRADE NO;buy|sell
+// The trade rows are the history that GetTrades returns. ListenTicks sends no stored trades: a
+// symbol's ticks are the fills that PlaceOrder makes from then on, which join the history too.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -65,7 +67,7 @@ namespace StClientLib
 		volatile bool connected;
 		// Touched on the event thread only.
 		List<string[]> data = new();
-		readonly HashSet<string> portfolios = new();
+		readonly HashSet<string> portfolios = new(), ticks = new();
 		readonly Dictionary<string, Action> resting = new();
 
 		public StServerClass()
@@ -181,14 +183,14 @@ namespace StClientLib
 		public void ListenTicks(string symbol)
 		{
 			Check();
-			Raise(() =>
-			{
-				foreach (var t in Rows("trade", symbol))
-					AddTick?.Invoke(symbol, Time(t[2]), Num(t[3]), Num(t[4]), t[5], Side(t[6]));
-			});
+			Raise(() => ticks.Add(symbol));
 		}
 
-		public void CancelTicks(string symbol) { Check(); }
+		public void CancelTicks(string symbol)
+		{
+			Check();
+			Raise(() => ticks.Remove(symbol));
+		}
 
 		/// <summary>The symbol's trades up to from, newest first, at most count of them.</summary>
 		public void GetTrades(string symbol, DateTime from, int count)
@@ -219,7 +221,8 @@ namespace StClientLib
 
 		/// <summary>
 		/// A buy whose price reaches the best ask (a sell: the best bid) fills at once, in full, at
-		/// that level; any other order rests until it is cancelled.
+		/// that level, and the fill is a trade of the market; any other order rests until it is
+		/// cancelled. An own trade's amount is negative for a sell.
 		/// </summary>
 		public void PlaceOrder(string portfolio, string symbol, StOrder_Action action, StOrder_Type type,
 			StOrder_Validity validity, double price, double amount, double stop, int cookie)
@@ -244,9 +247,15 @@ namespace StClientLib
 				double level = best == null ? 0 : Num(buy ? best[4] : best[2]);
 				if (level > 0 && (buy ? price >= level : price <= level))
 				{
+					var now = DateTime.UtcNow;
+					string tradeno = (++lastTradeNo).ToString();
+					data.Add(new[] { "trade", symbol, now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
+						level.ToString(CultureInfo.InvariantCulture), amount.ToString(CultureInfo.InvariantCulture), tradeno, buy ? "buy" : "sell" });
 					update(StOrder_State.SOR_MATCHED, 0);
 					if (portfolios.Contains(portfolio))
-						AddTrade?.Invoke(portfolio, symbol, orderno, level, amount, DateTime.UtcNow, (++lastTradeNo).ToString());
+						AddTrade?.Invoke(portfolio, symbol, orderno, level, buy ? amount : -amount, now, tradeno);
+					if (ticks.Contains(symbol))
+						AddTick?.Invoke(symbol, now, level, amount, tradeno, action);
 				}
 				else
 				{
