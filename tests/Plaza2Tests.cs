@@ -2,6 +2,7 @@
 // CGate and P2MQRouter stand-ins.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -129,7 +130,8 @@ public class Plaza2Tests
 	[Fact]
 	public void Trading_PlacesFillsKillsAndRejects()
 	{
-		using var h = Start(Info, "FORTS_FUTINFO_REPL|commit",
+		using var h = Start(Info, "FORTS_FUTINFO_REPL|fut_instruments|isin_id=2|isin=SiH7|name=Si-3.27|min_step=0.5|signs=0",
+			"FORTS_FUTINFO_REPL|commit",
 			Book + "replID=1|price=125010|volume=3|dir=2",
 			Book + "replID=2|price=125000|volume=5|dir=1",
 			"FORTS_FUTAGGR50_REPL|commit");
@@ -161,6 +163,18 @@ public class Plaza2Tests
 		Assert.Equal("rejected " + (sell + 2) + " No active order " + buyOid, Next(h.Replies));
 		Assert.Null(t.SendBuyOrder(12400, 0, out var none));
 		Assert.Equal("rejected " + none + " The amount must be above 0", Next(h.Replies));
+
+		// A fractional price goes with a point under a culture whose separator is a comma.
+		var culture = CultureInfo.CurrentCulture;
+		CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
+		try
+		{
+			Assert.True(t.Activate(h.Security("SiH7"), "7890001"));
+			Expect(h.Status, "trader connected: Поток открыт");
+			Assert.Null(t.SendBuyOrder(201, 1, out var half));
+			Assert.Equal("update " + h.Accepted(half) + " 1 0 True", Next(h.Replies));
+		}
+		finally { CultureInfo.CurrentCulture = culture; }
 	}
 
 	[Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using QScalp;
 using QScalp.Connector;
 using cgate = ru.micexrts.cgate;
@@ -63,6 +64,9 @@ namespace qsc.Plaza2
 				if (clientCode == null || clientCode.Length != 7)
 				{
 					OnError("Неверная длина кода клиента");
+					// Nothing of a refused call is kept, so the same values are checked again.
+					this.s = Security.Empty;
+					clientCode = null;
 					return false;
 				}
 				changed = true;
@@ -305,17 +309,20 @@ namespace qsc.Plaza2
 						break;
 					case cgate.MessageType.MsgClose:
 						// The templates are freed when the reply stream closes, so sends fail with
-						// an error message until it opens again.
+						// an error message until it opens again; under pLock, as a send uses them.
 						OnDisconnected("Reply-поток закрыт");
-						if (msgAddOrder != null)
+						lock (pLock)
 						{
-							msgAddOrder.Dispose();
-							msgAddOrder = null;
-						}
-						if (msgDelOrder != null)
-						{
-							msgDelOrder.Dispose();
-							msgDelOrder = null;
+							if (msgAddOrder != null)
+							{
+								msgAddOrder.Dispose();
+								msgAddOrder = null;
+							}
+							if (msgDelOrder != null)
+							{
+								msgDelOrder.Dispose();
+								msgDelOrder = null;
+							}
 						}
 						break;
 					case cgate.MessageType.MsgData:
@@ -352,15 +359,21 @@ namespace qsc.Plaza2
 		{
 			try
 			{
-				if (msgAddOrder == null) throw new Exception("Сообщение поставноки неподготовлено");
+				// The template is filled and posted under pLock, so another send or the reply
+				// stream's close can't change or free it in between.
+				lock (pLock)
+				{
+					if (msgAddOrder == null) throw new Exception("Сообщение поставноки неподготовлено");
 
-				// Each send gets the next tid, starting at 1; on failure the out tid is 0.
-				msgAddOrder.UserId = (uint)(tid = this.tid = this.tid + 1);
-				mvDir.set(dir);
-				// The price is given in ticks and sent as a string after conversion to a price.
-				mvPrice.set(s.GetPrice(price).ToString());
-				mvAmount.set(quantity);
-				lock (pLock) { pub.Post(msgAddOrder, cgate.PublishFlag.NeedReply); }
+					// Each send gets the next tid, starting at 1; on failure the out tid is 0.
+					msgAddOrder.UserId = (uint)(tid = this.tid = this.tid + 1);
+					mvDir.set(dir);
+					// The price is given in ticks and sent as a string after conversion to a price,
+					// with a point whatever the culture.
+					mvPrice.set(s.GetPrice(price).ToString(CultureInfo.InvariantCulture));
+					mvAmount.set(quantity);
+					pub.Post(msgAddOrder, cgate.PublishFlag.NeedReply);
+				}
 
 				return null;
 			}
@@ -380,13 +393,16 @@ namespace qsc.Plaza2
 		{
 			try
 			{
-				if (msgDelOrder == null) throw new Exception("Сообщение снятия неподготовлено");
+				lock (pLock)
+				{
+					if (msgDelOrder == null) throw new Exception("Сообщение снятия неподготовлено");
 
-				// Cancellations use the same counter as orders, so every UserId is unique within
-				// the session.
-				msgDelOrder.UserId = (uint)(tid = tid + 1);
-				mvOrderId.set(oid);
-				lock (pLock) { pub.Post(msgDelOrder, cgate.PublishFlag.NeedReply); }
+					// Cancellations use the same counter as orders, so every UserId is unique within
+					// the session.
+					msgDelOrder.UserId = (uint)(tid = tid + 1);
+					mvOrderId.set(oid);
+					pub.Post(msgDelOrder, cgate.PublishFlag.NeedReply);
+				}
 
 				return null;
 			}
