@@ -29,6 +29,9 @@ namespace qsc.SmartCom
         /// </summary>
         public object GetData()
         {
+            // A signal or error that came after an earlier call's timeout is dropped.
+            error = null;
+            done.Reset();
             SmartCom.Attach(this); // Start connect process
 
             // The same event signals connection and then data completion, so it is reused for the

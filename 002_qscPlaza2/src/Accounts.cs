@@ -26,8 +26,7 @@ namespace qsc.Plaza2
 
 		protected override bool OnOpen(SchemeDesc schemeDesc)
 		{
-			// Done is signalled at open, as in Securities, so the read does not wait on a live
-			// stream.
+			// Signals the first wait in GetData that the stream has opened, as in Securities.
 			Done.Set();
 			// Номера полей
 			fClientCode = -1;

@@ -33,8 +33,8 @@ namespace qsc.Plaza2
 
 		protected override bool OnOpen(SchemeDesc schemeDesc)
 		{
-			// Done is signalled at open, before any rows arrive, so a snapshot read does not wait
-			// on a live stream.
+			// Signals the first wait in GetData that the stream has opened; the rows are then read
+			// until it is online.
 			Done.Set();
 			// Номера полей
 			fName = -1;

@@ -30,6 +30,9 @@ namespace qsc.Plaza2
 			List = new List<T>();
 			error = null;
 			online = false;
+			// A signal left from an earlier call, whose online came after its open had been
+			// waited for, is dropped.
+			Done.Reset();
 
 			// Added on every call, so handlers pile up if one instance is reused.
 			Error += delegate(string text)

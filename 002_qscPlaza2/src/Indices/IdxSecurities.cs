@@ -28,8 +28,8 @@ namespace qsc.Plaza2.Indices
 
 		protected override bool OnOpen(SchemeDesc schemeDesc)
 		{
-			// Done is signalled at open, as in the other list channels, so a snapshot read does
-			// not wait.
+			// Signals the first wait in GetData that the stream has opened, as in the other list
+			// channels.
 			Done.Set();
 			// Номера полей
 			fName = -1;
