@@ -278,33 +278,36 @@ namespace qsc.Plaza2
 				{
 					case cgate.MessageType.MsgOpen:
 						OnConnected("Reply-поток открыт");
-						try
+						lock (pLock)
 						{
-							// Fixed fields are set once when the reply stream opens; SendOrder
-							// changes only direction, price and amount, through the Value handles
-							// kept here.
-							msgAddOrder = (cgate.message.DataMessage)pub.NewMessage(cgate.MessageKeyType.KeyName, "FutAddOrder");
-							msgAddOrder["broker_code"].set(clientCode.Substring(0, 4));
-							msgAddOrder[fnClientCode].set(clientCode.Substring(4, 3));
-							msgAddOrder["isin"].set(s.Ticker);
-							msgAddOrder[fnComment].set(cfg.FullProgName);
-							msgAddOrder["type"].set(1);
-							mvDir = msgAddOrder[fnDir];
-							mvPrice = msgAddOrder["price"];
-							mvAmount = msgAddOrder[fnAmount];
-						}
-						catch (Exception e1)
-						{
-							OnError("Ошибка инициализации сообщения постановки: " + e1.Message);
-						}
-						try
-						{
-							msgDelOrder = (cgate.message.DataMessage)pub.NewMessage(cgate.MessageKeyType.KeyName, "FutDelOrder");
-							mvOrderId = msgDelOrder["order_id"];
-						}
-						catch (Exception e1)
-						{
-							OnError("Ошибка инициализации сообщения снятия: " + e1.Message);
+							try
+							{
+								// Fixed fields are set once when the reply stream opens, under pLock;
+								// SendOrder changes only direction, price and amount, through the Value
+								// handles kept here.
+								msgAddOrder = (cgate.message.DataMessage)pub.NewMessage(cgate.MessageKeyType.KeyName, "FutAddOrder");
+								msgAddOrder["broker_code"].set(clientCode.Substring(0, 4));
+								msgAddOrder[fnClientCode].set(clientCode.Substring(4, 3));
+								msgAddOrder["isin"].set(s.Ticker);
+								msgAddOrder[fnComment].set(cfg.FullProgName);
+								msgAddOrder["type"].set(1);
+								mvDir = msgAddOrder[fnDir];
+								mvPrice = msgAddOrder["price"];
+								mvAmount = msgAddOrder[fnAmount];
+							}
+							catch (Exception e1)
+							{
+								OnError("Ошибка инициализации сообщения постановки: " + e1.Message);
+							}
+							try
+							{
+								msgDelOrder = (cgate.message.DataMessage)pub.NewMessage(cgate.MessageKeyType.KeyName, "FutDelOrder");
+								mvOrderId = msgDelOrder["order_id"];
+							}
+							catch (Exception e1)
+							{
+								OnError("Ошибка инициализации сообщения снятия: " + e1.Message);
+							}
 						}
 						break;
 					case cgate.MessageType.MsgClose:
