@@ -1,4 +1,4 @@
-// The Plaza2, Plaza2-Micex and Plaza2-Indices connectors' jobs, through their connectors and the
+// The Plaza2, Plaza2-Micex and Plaza2-Indices connectors' work, through their connectors and the
 // CGate and P2MQRouter stand-ins.
 using System;
 using System.Collections.Generic;

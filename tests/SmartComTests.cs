@@ -1,4 +1,4 @@
-// The SmartCOM connector's jobs, through SmartComConnector and the StClientLib stand-in.
+// The SmartCOM connector's work, through SmartComConnector and the StClientLib stand-in.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -70,7 +70,7 @@ namespace qsc.SmartCom
             {
                 // Outside RTS_FUT the step is rebuilt from decimals, so decimals 2 gives 0.01.
                 if (sec_exch_name != "RTS_FUT")
-                    step = 1 / Math.Pow(10, (double)decimals);
+                    step = 1 / Math.Pow(10, decimals);
                 string addText;
                 // Only instrument types in typeFilter are listed, under their display group name.
                 if (typeFilter.TryGetValue(type, out addText))

@@ -59,7 +59,7 @@ namespace qsc.SmartCom
             // The channel is always detached and its state cleared, so the next call starts fresh.
             SmartCom.Detach(this);
 
-            object s = error == null ? (object)list : (object)error;
+            object s = error == null ? (object)list : error;
             list = null;
             error = null;
             return s;

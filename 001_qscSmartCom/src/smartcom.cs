@@ -28,7 +28,7 @@ namespace qsc.SmartCom
         /// <summary>
         /// Stop waits this long for the worker to exit on its own before aborting the thread.
         /// </summary>
-        const int WaitForTread = 2500; // 2.5 s
+        const int WaitForThread = 2500; // 2.5 s
         static ServiceController svc = new ServiceController(SvcName);
         static Settings settings = new Settings();
         static StServerClass server;
@@ -270,7 +270,7 @@ namespace qsc.SmartCom
                 // Attach start a fresh worker later.
                 wThread = null;
                 wtForce.Set();
-                if (!t.Join(WaitForTread))
+                if (!t.Join(WaitForThread))
                     t.Abort();
             }
             catch { /* Возможно, поток неактивен */ }

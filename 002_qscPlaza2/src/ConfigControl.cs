@@ -133,34 +133,30 @@ namespace qsc.Plaza2
 
 				// Логин/пароль
 				var tagValue = iniFile[AUTH_SECTION, USERNAME];
-				var value = tagValue;
 				// The ini indexer returns a list of values per key; only the first login and
 				// password are used.
-				if (tagValue != null && value.Count > 0)
+				if (tagValue != null && tagValue.Count > 0)
 				{
-					login.Text = value[0];
+					login.Text = tagValue[0];
 				}
 				tagValue = iniFile[AUTH_SECTION, PASSWORD];
-				value = tagValue;
-				if (tagValue != null && value.Count > 0)
+				if (tagValue != null && tagValue.Count > 0)
 				{
-					pswd.Password = value[0];
+					pswd.Password = tagValue[0];
 				}
 
 				// Информация про сервера
 				tagValue = iniFile[SRV_SECTION, DEFAULT_SRV];
-				value = tagValue;
-				if (tagValue != null && value.Count > 0)
+				if (tagValue != null && tagValue.Count > 0)
 				{
-					srvList.Add(new P2Server(value[0]));
+					srvList.Add(new P2Server(tagValue[0]));
 				}
 				tagValue = iniFile[SRV_SECTION, DIRECT_SRV];
-				value = tagValue;
 				// The direct key may repeat, and every value becomes a separate row after the
 				// default server.
 				if (tagValue != null)
 				{
-					foreach (var v in value) srvList.Add(new P2Server(v));
+					foreach (var v in tagValue) srvList.Add(new P2Server(v));
 				}
 			}
 			catch (Exception e)

@@ -184,7 +184,7 @@ namespace qsc.Plaza2
 						OnMsgReply((cgate.message.DataMessage)msg);
 						break;
 					case cgate.MessageType.MsgP2MqTimeout:
-						OnRelpyTimeout((cgate.message.P2MQTimeOutMessage)msg);
+						OnReplyTimeout((cgate.message.P2MQTimeOutMessage)msg);
 						break;
 				}
 			}
@@ -223,7 +223,7 @@ namespace qsc.Plaza2
 		protected virtual void OnOnline() { }
 		protected virtual void OnReplLifeNum() { }
 		protected virtual void OnMsgReply(cgate.message.DataMessage msg) { }
-		protected virtual void OnRelpyTimeout(cgate.message.P2MQTimeOutMessage msg) { }
+		protected virtual void OnReplyTimeout(cgate.message.P2MQTimeOutMessage msg) { }
 
 		protected abstract void ConnectionProcessLoop(cgate.Connection conn);
 	}
