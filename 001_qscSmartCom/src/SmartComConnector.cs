@@ -52,7 +52,7 @@ namespace qsc.SmartCom
         /// <summary>
         /// Called when the portfolio needs securities.
         /// </summary>
-        /// <returns>List of <see cref="qsc.SmartCom.Security"/>.</returns>
+        /// <returns>List of <see cref="QScalp.SecurityInfo"/>.</returns>
         public object GetSecurities()
         {
             return new Securities().GetData();
@@ -61,7 +61,7 @@ namespace qsc.SmartCom
         /// <summary>
         /// Called when the trader needs accounts.
         /// </summary>
-        /// <returns>List of <see cref="qsc.SmartCom.Account"/>.</returns>
+        /// <returns>List of <see cref="QScalp.AccountInfo"/>.</returns>
         public object GetAccounts()
         {
             return new Accounts().GetData();

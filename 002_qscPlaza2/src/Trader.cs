@@ -48,7 +48,7 @@ namespace qsc.Plaza2
 
 		public event TraderReplyHandler TraderReplyHandler;
 
-		#region IConnectorPlugin
+		#region ITrader
 		public bool Activate(Security s, string account)
 		{
 			bool changed;
