@@ -3,7 +3,7 @@
 //
 // IConfigurable declares Settings only. The terminal's dialog members (GetConfigElement,
 // ApplyConfig) name WPF types, and under Mono a class whose interface method names a WPF type does
-// not load at all, which would keep the connectors from working at all. The connectors keep both
+// not load at all, and the connectors with it. The connectors keep both
 // methods as they are; the dialogs are followed in the code.
 using System;
 
